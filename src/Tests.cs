@@ -162,7 +162,7 @@ namespace VeldeRel {
    var perf=new BeatEngine(new Session());perf.Start();var watch=System.Diagnostics.Stopwatch.StartNew();for(int n=0;n<1000;n++)perf.RenderFloat(fb,512);watch.Stop();
    // 1000 blocks of 512 frames is 512000 frames, 10.67 s at 48000 Hz.
    lines.Add("INFO: 10.67 s audio DSP rendered in "+watch.ElapsedMilliseconds+" ms");
-   for(int i=0;i<Session.Names.Length;i++)using(var fs=File.Create(Path.Combine(folder,"Neon-"+Session.Names[i]+".wav")))WaveFiles.Write(fs,Drums.Create(i),24);
+   for(int i=0;i<Session.Names.Length;i++)using(var fs=File.Create(Path.Combine(folder,"Neon-"+Session.Names[i]+".wav")))WaveFiles.Write(fs,Drums.Create(i,0),24);
    File.WriteAllLines(Path.Combine(folder,"tests.txt"),lines);
   }
  }
