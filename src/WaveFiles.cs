@@ -34,8 +34,9 @@ internal static class WaveFiles
             }
             else if (tag == "data")
             {
-                // This caps the allocation before reading. Duration is checked separately below.
-                if (size > 24_000_000) throw new InvalidDataException("Sample zu groß: maximal 30 Sekunden, mono oder stereo.");
+                // This caps the allocation before reading at 30 seconds of 32-bit stereo at 192 kHz.
+                // Duration is checked separately below.
+                if (size > 46_080_000) throw new InvalidDataException("Sample zu groß: maximal 30 Sekunden, mono oder stereo.");
                 data = r.ReadBytes((int)size);
             }
             stream.Position = next;

@@ -35,6 +35,7 @@ namespace VeldeRelLab.Tests {
       var data=Enumerable.Repeat(new byte[]{0,64},4410).SelectMany(b=>b).ToArray();
       var clip=Read(Wav(1,1,44100,16,data));Assert.Equal(4800,clip.Count);Assert.All(clip.Left.Skip(100).Take(4600),v=>Assert.InRange(v,.499f,.501f));
       Assert.Equal(2205,Read(Wav(1,1,96000,16,data)).Count);
+      Assert.Equal(960000,Read(Wav(1,2,192000,32,new byte[20*192000*8])).Count);
     }
     [Fact] public void WritesFullScaleAt24BitsWithoutWrapping() {
       using(var m=new MemoryStream()){WaveFiles.Write(m,new Clip{Left=new float[]{1,-1,2},Right=new float[]{-1,1,-2}},24);m.Position=0;var back=WaveFiles.Read(m);Assert.Equal(new[]{8388607/8388608f,-1,8388607/8388608f},back.Left);Assert.Equal(new[]{-1,8388607/8388608f,-1},back.Right);}
