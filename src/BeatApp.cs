@@ -418,7 +418,7 @@ namespace VeldeRel {
       // 100.
       Find<TextBox>("TrimStart").Text=(lane.Start/48.0).ToString("0.#",CultureInfo.CurrentCulture);
       Find<TextBox>("TrimEnd").Text=(lane.End/48.0).ToString("0.#",CultureInfo.CurrentCulture);
-      Find<TextBlock>("TrimInfo").Text=((lane.End-lane.Start)/48.0).ToString("0.#")+" ms · Original "+(lane.Clip.Count/48000.0).ToString("0.00")+" s"; refreshing=false; wave.InvalidateVisual();
+      Find<TextBlock>("TrimInfo").Text=((lane.End-lane.Start)/48.0).ToString("0.#")+" ms · Original "+(lane.Clip.Count/(double)BeatEngine.SampleRate).ToString("0.00")+" s"; refreshing=false; wave.InvalidateVisual();
     }
 
     /// <summary>
@@ -478,7 +478,7 @@ namespace VeldeRel {
     void Animate() {
       // Age in seconds is the difference in frame counts at 48000 per second. The pad glow fades
       // from alpha 0.67 to 0.12 over 0.16 s. Interlocked.Read gives an untorn 64-bit read.
-      for(int i=0;i<Session.Names.Length;i++){double age=(engine.Frame-Interlocked.Read(ref engine.LastHit[i]))/48000.0;pads[i].Background=Color(i,.12+Math.Max(0,1-age/.16)*.55);grids[i].InvalidateVisual();}
+      for(int i=0;i<Session.Names.Length;i++){double age=(engine.Frame-Interlocked.Read(ref engine.LastHit[i]))/(double)BeatEngine.SampleRate;pads[i].Background=Color(i,.12+Math.Max(0,1-age/.16)*.55);grids[i].InvalidateVisual();}
       Find<Button>("Play").Content=engine.Playing?"Ⅱ STOP":"▶ PLAY";Find<ProgressBar>("Meter").Value=engine.Peak;
       // The page comes from tick / length mod pages, and the step from tick mod length + 1, using
       // the selected lane's length. Example: length 16, tick 37, 4 pages gives C, step 6.

@@ -63,7 +63,7 @@ namespace VeldeRel {
         /// A hit within an eighth of a beat before the next step is placed on that step; at 120 BPM
         /// that is 3000 frames (62.5 ms). Tick -1 before the first step counts as 0.
         /// </summary>
-        public int RecordStep(int lane) { var session = spec; int tick = System.Math.Max(0, Tick); double remaining = Read(ref NextStepFrame) - Frame; if (remaining < 48000.0 * (60.0 / session.EffectiveBpm) / 8.0) tick++; return PatternIndex(tick, session.Lanes[lane].Length, session.Pages); }
+        public int RecordStep(int lane) { var session = spec; int tick = System.Math.Max(0, Tick); double remaining = Read(ref NextStepFrame) - Frame; if (remaining < SampleRate * (60.0 / session.EffectiveBpm) / 8.0) tick++; return PatternIndex(tick, session.Lanes[lane].Length, session.Pages); }
         internal static int StepVelocity(Session s, int lane, int tick) {
             // Every step carries its own deterministic random value.
             // Ghost writing adds quiet snare notes on empty off-beat steps.
@@ -150,13 +150,13 @@ namespace VeldeRel {
                                 // outputs of a drum are delayed by a fraction
                                 // of a step for the instrument's assigned role.
                                 if (s.Dilla == 0) Hit(s, lane, velocity, false);
-                                else if (Audible(s, lane)) { double sixteenth = 48000.0 * (60.0 / s.EffectiveBpm) / 4, due = GrooveDelay(lane, Tick, s.Dilla, sixteenth); int softened = (int)System.Math.Round(velocity * (1 - s.Dilla * GrooveSoftness(lane, Tick))); pending.Add(new Pending { Due = this.frame + (int)due, Lane = lane, Velocity = System.Math.Max(1, softened) }); }
+                                else if (Audible(s, lane)) { double sixteenth = SampleRate * (60.0 / s.EffectiveBpm) / 4, due = GrooveDelay(lane, Tick, s.Dilla, sixteenth); int softened = (int)System.Math.Round(velocity * (1 - s.Dilla * GrooveSoftness(lane, Tick))); pending.Add(new Pending { Due = this.frame + (int)due, Lane = lane, Velocity = System.Math.Max(1, softened) }); }
                             }
                         }
                         // Even steps are lengthened and odd steps shortened, so each pair is still
                         // two sixteenths. At 120 BPM with swing 0.12 that is 6720 then 5280
                         // frames. The double keeps rounding from drifting.
-                        nextStep += 48000.0 * 60.0 / s.EffectiveBpm / 4 * (Tick % 2 == 0 ? 1 + s.Swing : 1 - s.Swing); Exchange(ref NextStepFrame, (long)System.Math.Ceiling(nextStep));
+                        nextStep += SampleRate * 60.0 / s.EffectiveBpm / 4 * (Tick % 2 == 0 ? 1 + s.Swing : 1 - s.Swing); Exchange(ref NextStepFrame, (long)System.Math.Ceiling(nextStep));
                     }
                 }
                 // Walk backwards so RemoveAt does not skip entries.
@@ -218,9 +218,9 @@ namespace VeldeRel {
         public static void Export(string path, Session session, int steps) {
             double length = 0;
             // Same swing arithmetic as playback, so the end falls on the step boundary.
-            for (int i = 0; i < steps; i++) length += 48000.0 * (60.0 / session.EffectiveBpm) / 4 * (i % 2 == 0 ? 1 + session.Swing : 1 - session.Swing);
+            for (int i = 0; i < steps; i++) length += SampleRate * (60.0 / session.EffectiveBpm) / 4 * (i % 2 == 0 ? 1 + session.Swing : 1 - session.Swing);
             // A two-second tail lets hits near the end ring out.
-            int end = (int)System.Math.Ceiling(length), tail = 48000 * 2;
+            int end = (int)System.Math.Ceiling(length), tail = SampleRate * 2;
             int total = end + tail;
             // Loop is forced on so a non-looping session cannot stop short of the requested steps.
             var export = session.Copy(); export.Loop = true;

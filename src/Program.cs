@@ -102,7 +102,7 @@ namespace VeldeRel
         {
             // Tag 1 is PCM. 48000 frames × Block 4 (2 channels × 2 bytes) gives Bytes = 192000 per
             // second.
-            Format format = new Format { Tag = 1, Channels = 2, Rate = 48000, Bytes = 192000, Block = 4, Bits = 16 };
+            Format format = new Format { Tag = 1, Channels = 2, Rate = BeatEngine.SampleRate, Bytes = 192000, Block = 4, Bits = 16 };
             // 0x00050000 is CALLBACK_EVENT. The driver sets ready each time a buffer finishes, and
             // that wakes Loop.
             Check(waveOutOpen(out device, id, ref format, ready.SafeWaitHandle.DangerousGetHandle(), IntPtr.Zero, 0x00050000));

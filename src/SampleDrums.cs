@@ -169,7 +169,7 @@ namespace VeldeRel {
             previousL = sourceL; previousR = sourceR;
             double saturatedL = ad1L * transient, saturatedR = ad1R * transient;
             // One-pole high-cut; no FIR, so no added latency.
-            double alpha = 1 - Math.Exp(-2 * Math.PI * values[0] / 48000);
+            double alpha = 1 - Math.Exp(-2 * Math.PI * values[0] / BeatEngine.SampleRate);
             lowL += alpha * (saturatedL - lowL); lowR += alpha * (saturatedR - lowR);
             // Every 5th sample the value is rounded to 1/48 steps and held. values[6] blends from
             // 0 (off) to 1 (fully held).
@@ -187,7 +187,7 @@ namespace VeldeRel {
             lastDetector = level;
             // values[8] is the open time in seconds, followed by a 720-sample (15 ms) closing
             // ramp. Only the room is gated.
-            double gateOpen = values[8] > .001 ? Math.Max(0, Math.Min(1, (values[8] * 48000 - gateAge) / 720)) : 1;
+            double gateOpen = values[8] > .001 ? Math.Max(0, Math.Min(1, (values[8] * BeatEngine.SampleRate - gateAge) / 720)) : 1;
             double roomLeft = Room(roomL, stepL) * gateOpen, roomRight = Room(roomR, stepR) * gateOpen;
             // Read before write: each tap is the sample written one buffer length ago.
             double tapLeft = echoL.Read(), tapRight = echoR.Read();

@@ -73,15 +73,15 @@ internal static class WaveFiles
 
     private static float[] Resample(float[] input, int rate)
     {
-        if (rate == 48000) return input;
-        int total = (int)Math.Round(input.Length * 48000.0 / rate);
+        if (rate == BeatEngine.SampleRate) return input;
+        int total = (int)Math.Round(input.Length * (double)BeatEngine.SampleRate / rate);
         var output = new float[total];
         // Windowed sinc with 33 taps. When downsampling, the cutoff drops with the rate, so 96 kHz
         // gives a scale of 0.47. The 0.94 factor keeps the cutoff below Nyquist.
-        double scale = Math.Min(1, 48000.0 / rate) * 0.94;
+        double scale = Math.Min(1, (double)BeatEngine.SampleRate / rate) * 0.94;
         for (int i = 0; i < total; i++)
         {
-            double position = i * (double)rate / 48000.0, sum = 0, weight = 0;
+            double position = i * (double)rate / BeatEngine.SampleRate, sum = 0, weight = 0;
             int center = (int)position;
             for (int offset = -16; offset <= 16; offset++)
             {
@@ -108,7 +108,7 @@ internal static class WaveFiles
     {
         int sampleBytes = bits / 8;
         writer.Write(Encoding.ASCII.GetBytes("RIFF")); writer.Write(36 + frames * 2 * sampleBytes); writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-        writer.Write(16); writer.Write((ushort)(bits == 32 ? 3 : 1)); writer.Write((ushort)2); writer.Write(48000); writer.Write(48000 * 2 * sampleBytes);
+        writer.Write(16); writer.Write((ushort)(bits == 32 ? 3 : 1)); writer.Write((ushort)2); writer.Write(BeatEngine.SampleRate); writer.Write(BeatEngine.SampleRate * 2 * sampleBytes);
         writer.Write((ushort)(2 * sampleBytes)); writer.Write((ushort)bits); writer.Write(Encoding.ASCII.GetBytes("data")); writer.Write(frames * 2 * sampleBytes);
     }
 
