@@ -198,7 +198,7 @@ namespace VeldeRel {
       Find<Button>("NavPlay").Click+=(s,e)=>ShowStudio(0);Find<Button>("NavBeats").Click+=(s,e)=>ShowStudio(1);
       Find<Button>("NavSound").Click+=(s,e)=>ShowStudio(2);Find<Button>("NavLab").Click+=(s,e)=>ShowStudio(3);
       // Resets only lanes that still use factory sounds. Imported samples keep their level.
-      Find<Button>("BalanceKit").Click+=(s,e)=>{for(int i=0;i<8;i++)if(session.Lanes[i].Factory)session.Lanes[i].Volume=Drums.DefaultVolume(session.Kit,i);Publish();RefreshRows();Status("Kit-Pegel ausgewogen zurückgesetzt. Master und eigene Samples bleiben erhalten.");};
+      Find<Button>("BalanceKit").Click+=(s,e)=>{for(int i=0;i<Session.Names.Length;i++)if(session.Lanes[i].Factory)session.Lanes[i].Volume=Drums.DefaultVolume(session.Kit,i);Publish();RefreshRows();Status("Kit-Pegel ausgewogen zurückgesetzt. Master und eigene Samples bleiben erhalten.");};
       Combo("PageCount").ItemsSource=new[]{1,2,4};
       // If the page count shrinks, selectedPage is clamped. Example: page D (3) with 2 pages
       // becomes B (1).

@@ -216,7 +216,7 @@ namespace VeldeRel
         /// </summary>
         private static SongBeat B(string title, string artist, string category, double bpm, int kit, string kick, string snare, string hats, string extra = "", int extraLane = 2, double swing = 0, string note = "")
         {
-            string[] lanes = Enumerable.Repeat("----------------", 8).ToArray();
+            string[] lanes = Enumerable.Repeat("----------------", Session.Names.Length).ToArray();
             lanes[0] = kick; lanes[1] = snare; lanes[3] = hats;
             if (extra.Length > 0) lanes[extraLane] = extra;
             // Effect preset by category: Hip-Hop 0, Electro 3, Rock/Pop and any other category 1.
@@ -242,12 +242,12 @@ namespace VeldeRel
                 // Kit is set before the lane loop below, so default volumes come from the new kit.
                 // Only factory lanes get their clip, pitch and pan reset; the others keep theirs.
                 value.Kit = beat.Kit;
-                for (int lane = 0; lane < 8; lane++) if (value.Lanes[lane].Factory) { value.ResetClip(lane); value.Lanes[lane].Pitch = 0; value.Lanes[lane].Pan = 0; }
+                for (int lane = 0; lane < Session.Names.Length; lane++) if (value.Lanes[lane].Factory) { value.ResetClip(lane); value.Lanes[lane].Pitch = 0; value.Lanes[lane].Pan = 0; }
             }
             value.FxPreset = beat.Fx;
             value.FxMix = 0.15;
             value.FxBypass = false;
-            for (int lane = 0; lane < 8; lane++)
+            for (int lane = 0; lane < Session.Names.Length; lane++)
             {
                 Lane storedLane = value.Lanes[lane];
                 // Lane 0 stays dry, and every other lane is sent to the effect.

@@ -11,7 +11,7 @@ namespace VeldeRel {
             new[] { .85,.67,.42,.28,.25,.22,.20,.20 }  // Concrete
         };
         static readonly double[][] trims = { new[] { 1,1,.85,.9,.7,.65,.55,.55 }, new[] { .85,.8,.75,.65,.6,.65,.65,.55 }, new[] { 1,.85,.75,.45,.65,.55,.6,.55 } };
-        static readonly Clip[,] cache = new Clip[5, 8];
+        static readonly Clip[,] cache = new Clip[Session.Kits.Length, Session.Names.Length];
         static readonly double[] Jingles = { 1.000, 1.416, 1.932, 2.713, 3.897, 5.121 };
         /// <summary>
         /// Kit 4 uses row 2, kit 3 row 1, and every other kit row 0.

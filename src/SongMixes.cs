@@ -39,7 +39,7 @@ namespace VeldeRel {
             s.FxRecipe = new[] { cutoff, Recipes[i, 1], Recipes[i, 2], beat.Category == "Rock / Pop" ? .13 : .05, Recipes[i, 3], Recipes[i, 4], 0, .86, Recipes[i, 7] };
             s.FxMix = Recipes[i, 0];
             s.FxLabel = beat.Title + " · Song Mix";
-            for (int n = 0; n < 8; n++) {
+            for (int n = 0; n < Session.Names.Length; n++) {
                 Lane lane = s.Lanes[n];
                 // Volumes are reset to the kit defaults before scaling, so applying a mix twice
                 // does not compound the gains.

@@ -111,7 +111,7 @@ namespace VeldeRel {
    check(fourLoad.Pages==4&&fourLoad.Lanes[2].Steps[63]==73&&fourLoad.Energy==.93&&fourLoad.GhostWriter,"Four pages, Energy and Ghost Writer persist");
    var energySource=new Session();foreach(var l in energySource.Lanes)l.Length=16;bool neutral=true;
    // With these settings StepVelocity must return the stored value for every step.
-   for(int l=0;l<8;l++)for(int st=0;st<16;st++)neutral&=BeatEngine.StepVelocity(energySource,l,st)==energySource.Lanes[l].Steps[st];
+   for(int l=0;l<Session.Names.Length;l++)for(int st=0;st<16;st++)neutral&=BeatEngine.StepVelocity(energySource,l,st)==energySource.Lanes[l].Steps[st];
    check(neutral,"Energy 50 percent with Ghost Writer off is exactly neutral");
    var before=(int[])energySource.Lanes[1].Steps.Clone();energySource.GhostWriter=true;check(BeatEngine.StepVelocity(energySource,1,7)>0 && energySource.Lanes[1].Steps.SequenceEqual(before),"Ghost Writer adds soft hits without changing source steps");energySource.GhostWriter=false;energySource.Energy=1;check(BeatEngine.StepVelocity(energySource,3,1)>0 && BeatEngine.StepVelocity(energySource,1,15)>0,"High Energy adds hats and a phrase-ending snare fill");
    energySource.Energy=0;bool preservedKick=true;for(int st=0;st<16;st++)preservedKick&=BeatEngine.StepVelocity(energySource,0,st)==energySource.Lanes[0].Steps[st];check(preservedKick,"Low Energy preserves structural kick");
