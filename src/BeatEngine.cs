@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using static System.Threading.Interlocked;
 
 namespace VeldeRel {
@@ -38,7 +39,7 @@ namespace VeldeRel {
         /// Each lane starts 1,000,000 frames (about 20.8 s) in the past, so nothing reads as
         /// recently hit.
         /// </summary>
-        public readonly long[] LastHit = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(-1000000L, Session.Names.Length));
+        public readonly long[] LastHit = Enumerable.Repeat(-1000000L, Session.Names.Length).ToArray();
         float[] pcmScratch = new float[1024];
         public BeatEngine(Session session) { Publish(session); }
 
@@ -67,9 +68,9 @@ namespace VeldeRel {
         internal static int StepVelocity(Session s, int lane, int tick) {
             // Every step carries its own deterministic random value.
             // Ghost writing adds quiet snare notes on empty off-beat steps.
-            var track = s.Lanes[lane]; int index = PatternIndex(tick, track.Length, s.Pages); int beat = index % 16, bar = index / 16, velocity = track.Steps[index]; int base16 = velocity;
+            var track = s.Lanes[lane]; int index = PatternIndex(tick, track.Length, s.Pages); int beat = index % 16, bar = index / 16, velocity = track.Steps[index];
             double energy = s.Energy;
-            if (base16 == 0 && s.GhostWriter && lane == 1 && (beat == 3 || beat == 7 || beat == 11 || beat == 15) && beat < track.Length) velocity = beat % 8 == 7 ? 38 : 30;
+            if (velocity == 0 && s.GhostWriter && lane == 1 && (beat == 3 || beat == 7 || beat == 11 || beat == 15) && beat < track.Length) velocity = beat % 8 == 7 ? 38 : 30;
             // Example: beat 4, lane 3, bar 0 gives (148 + 57) % 101 = 3, so rnd 0.03; the same
             // step gets the same value every cycle.
             double rnd = (beat * 37 + lane * 19 + bar * 11) % 101 / 100.0;
@@ -150,7 +151,7 @@ namespace VeldeRel {
                                 // outputs of a drum are delayed by a fraction
                                 // of a step for the instrument's assigned role.
                                 if (s.Dilla == 0) Hit(s, lane, velocity, false);
-                                else if (Audible(s, lane)) { double sixteenth = SampleRate * (60.0 / s.EffectiveBpm) / 4, due = GrooveDelay(lane, Tick, s.Dilla, sixteenth); int softened = (int)System.Math.Round(velocity * (1 - s.Dilla * GrooveSoftness(lane, Tick))); pending.Add(new Pending { Due = this.frame + (int)due, Lane = lane, Velocity = System.Math.Max(1, softened) }); }
+                                else if (Audible(s, lane)) { double sixteenth = SampleRate * (60.0 / s.EffectiveBpm) / 4; int softened = (int)System.Math.Round(velocity * (1 - s.Dilla * GrooveSoftness(lane, Tick))); pending.Add(new Pending { Due = this.frame + GrooveDelay(lane, Tick, s.Dilla, sixteenth), Lane = lane, Velocity = System.Math.Max(1, softened) }); }
                             }
                         }
                         // Even steps are lengthened and odd steps shortened, so each pair is still
