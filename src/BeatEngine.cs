@@ -64,7 +64,7 @@ namespace VeldeRel {
         /// A hit within an eighth of a beat before the next step is placed on that step; at 120 BPM
         /// that is 3000 frames (62.5 ms). Tick -1 before the first step counts as 0.
         /// </summary>
-        public int RecordStep(int lane) { var session = spec; int tick = System.Math.Max(0, Tick); double remaining = Read(ref NextStepFrame) - Frame; if (remaining < SampleRate * (60.0 / session.EffectiveBpm) / 8.0) tick++; return PatternIndex(tick, session.Lanes[lane].Length, session.Pages); }
+        public int RecordStep(int lane) { var session = spec; int tick = Math.Max(0, Tick); double remaining = Read(ref NextStepFrame) - Frame; if (remaining < SampleRate * (60.0 / session.EffectiveBpm) / 8.0) tick++; return PatternIndex(tick, session.Lanes[lane].Length, session.Pages); }
         internal static int StepVelocity(Session s, int lane, int tick) {
             // Every step carries its own deterministic random value.
             // Ghost writing adds quiet snare notes on empty off-beat steps.
@@ -93,7 +93,7 @@ namespace VeldeRel {
                 // above energy 0.85.
                 if (velocity == 0 && lane == 1 && bar == s.Pages - 1 && beat >= track.Length - 3 && energy > .85) velocity = beat % 2 == 0 ? 65 : 39;
             }
-            return System.Math.Min(127, velocity);
+            return Math.Min(127, velocity);
         }
         /// <summary>
         /// Mute wins over solo; any soloed lane silences every lane that is not soloed.
@@ -107,7 +107,7 @@ namespace VeldeRel {
             // With 96 voices sounding, the oldest is stolen, because voices are only appended.
             if (voices.Count >= 96) voices.RemoveAt(0);
             // Rate doubles per 12 semitones, so pitch 12 plays at twice the speed.
-            voices.Add(new Voice { Clip = track.Clip, Start = track.Start, End = track.End, Position = track.Start, Rate = System.Math.Pow(2, track.Pitch / 12), Gain = velocity / 127.0, Trim = Drums.PlaybackGain(track, lane), Lane = lane, Preview = preview });
+            voices.Add(new Voice { Clip = track.Clip, Start = track.Start, End = track.End, Position = track.Start, Rate = Math.Pow(2, track.Pitch / 12), Gain = velocity / 127.0, Trim = Drums.PlaybackGain(track, lane), Lane = lane, Preview = preview });
             // Exchange keeps the 64-bit write whole for UI readers.
             Exchange(ref LastHit[lane], frame); TriggerCount++;
         }
@@ -117,7 +117,7 @@ namespace VeldeRel {
             if (pcmScratch.Length < samples.Length) pcmScratch = new float[samples.Length];
             RenderFloat(pcmScratch, samples.Length / 2);
             // Limit keeps every value below 0.99, so the cast to short cannot overflow.
-            for (int i = 0; i < samples.Length; i++) samples[i] = (short)System.Math.Round(pcmScratch[i] * 32767.0f);
+            for (int i = 0; i < samples.Length; i++) samples[i] = (short)Math.Round(pcmScratch[i] * 32767.0f);
         }
 
         /// <summary>
@@ -151,13 +151,13 @@ namespace VeldeRel {
                                 // outputs of a drum are delayed by a fraction
                                 // of a step for the instrument's assigned role.
                                 if (s.Dilla == 0) Hit(s, lane, velocity, false);
-                                else if (Audible(s, lane)) { double sixteenth = SampleRate * (60.0 / s.EffectiveBpm) / 4; int softened = (int)System.Math.Round(velocity * (1 - s.Dilla * GrooveSoftness(lane, Tick))); pending.Add(new Pending { Due = this.frame + GrooveDelay(lane, Tick, s.Dilla, sixteenth), Lane = lane, Velocity = System.Math.Max(1, softened) }); }
+                                else if (Audible(s, lane)) { double sixteenth = SampleRate * (60.0 / s.EffectiveBpm) / 4; int softened = (int)Math.Round(velocity * (1 - s.Dilla * GrooveSoftness(lane, Tick))); pending.Add(new Pending { Due = this.frame + GrooveDelay(lane, Tick, s.Dilla, sixteenth), Lane = lane, Velocity = Math.Max(1, softened) }); }
                             }
                         }
                         // Even steps are lengthened and odd steps shortened, so each pair is still
                         // two sixteenths. At 120 BPM with swing 0.12 that is 6720 then 5280
                         // frames. The double keeps rounding from drifting.
-                        nextStep += SampleRate * 60.0 / s.EffectiveBpm / 4 * (Tick % 2 == 0 ? 1 + s.Swing : 1 - s.Swing); Exchange(ref NextStepFrame, (long)System.Math.Ceiling(nextStep));
+                        nextStep += SampleRate * 60.0 / s.EffectiveBpm / 4 * (Tick % 2 == 0 ? 1 + s.Swing : 1 - s.Swing); Exchange(ref NextStepFrame, (long)Math.Ceiling(nextStep));
                     }
                 }
                 // Walk backwards so RemoveAt does not skip entries.
@@ -172,11 +172,11 @@ namespace VeldeRel {
                     // A 1 ms fade-in for trimmed clips and a short fade-out
                     // at the clip end remove clicks without adding
                     // meaningful latency to any normal trigger.
-                    double smoothing = System.Math.Min(1, v.Age / (v.Start == 0 ? 1.0 : 48.0)) * System.Math.Min(1, (v.End - v.Position) / 144.0);
+                    double smoothing = Math.Min(1, v.Age / (v.Start == 0 ? 1.0 : 48.0)) * Math.Min(1, (v.End - v.Position) / 144.0);
                     double gain = v.Gain * t.Volume * v.Trim * smoothing;
                     // Equal-power pan: at centre each side gets sqrt(0.5), about 0.707.
-                    double l = (v.Clip.Left[idx] * (1 - f) + v.Clip.Left[idx + 1] * f) * gain * System.Math.Sqrt((1 - t.Pan) * .5);
-                    double r = (v.Clip.Right[idx] * (1 - f) + v.Clip.Right[idx + 1] * f) * gain * System.Math.Sqrt((1 + t.Pan) * .5);
+                    double l = (v.Clip.Left[idx] * (1 - f) + v.Clip.Left[idx + 1] * f) * gain * Math.Sqrt((1 - t.Pan) * .5);
+                    double r = (v.Clip.Right[idx] * (1 - f) + v.Clip.Right[idx + 1] * f) * gain * Math.Sqrt((1 + t.Pan) * .5);
                     left += l; right += r;
                     if (t.Fx) { wetL += l; wetR += r; }
                     v.Position += v.Rate; v.Age++;
@@ -186,7 +186,7 @@ namespace VeldeRel {
                 left += outL; right += outR; left = Limit(left * s.Volume); right = Limit(right * s.Volume);
                 samples[frame * 2] = (float)left;
                 samples[frame * 2 + 1] = (float)right;
-                peak = System.Math.Max(peak, (float)System.Math.Max(System.Math.Abs(left), System.Math.Abs(right)));
+                peak = Math.Max(peak, (float)Math.Max(Math.Abs(left), Math.Abs(right)));
                 this.frame++;
             }
             Peak = peak;
@@ -203,7 +203,7 @@ namespace VeldeRel {
             else if (lane == 1 || lane == 2) offset = .145 + (beat % 8 == 4 ? .025 : 0);
             else if (lane == 3) offset = (new[] { .015, .19, .055, .245 })[beat % 4];
             else offset = (new[] { .045, .17, .075, .215 })[beat % 4];
-            return (int)System.Math.Round(stepFrames * offset * amount);
+            return (int)Math.Round(stepFrames * offset * amount);
         }
         /// <summary>
         /// Off-step hats, shakers and tambourines lose up to 20% of their velocity, scaled by Dilla
@@ -214,14 +214,14 @@ namespace VeldeRel {
         /// Linear up to 0.8, then a tanh knee toward 0.99 with matching slope at 0.8; an input of
         /// 1.0 comes out near 0.949.
         /// </summary>
-        static double Limit(double v) { double x = System.Math.Abs(v); return x <= .8 ? v : System.Math.Sign(v) * (.8 + .19 * System.Math.Tanh((x - .8) / .19)); }
+        static double Limit(double v) { double x = Math.Abs(v); return x <= .8 ? v : Math.Sign(v) * (.8 + .19 * Math.Tanh((x - .8) / .19)); }
 
         public static void Export(string path, Session session, int steps) {
             double length = 0;
             // Same swing arithmetic as playback, so the end falls on the step boundary.
             for (int i = 0; i < steps; i++) length += SampleRate * (60.0 / session.EffectiveBpm) / 4 * (i % 2 == 0 ? 1 + session.Swing : 1 - session.Swing);
             // A two-second tail lets hits near the end ring out.
-            int end = (int)System.Math.Ceiling(length), tail = SampleRate * 2;
+            int end = (int)Math.Ceiling(length), tail = SampleRate * 2;
             int total = end + tail;
             // Loop is forced on so a non-looping session cannot stop short of the requested steps.
             var export = session.Copy(); export.Loop = true;
@@ -233,15 +233,15 @@ namespace VeldeRel {
                     using (var bw = new BinaryWriter(file)) {
                         WaveFiles.Header(bw, total, 24);
                         for (int done = 0; done < total; ) {
-                            int chunk = System.Math.Min(512, total - done);
+                            int chunk = Math.Min(512, total - done);
                             // Chunks are capped at end, so stopping takes effect exactly there and
                             // no step fires during the tail.
-                            if (done < end) chunk = System.Math.Min(chunk, end - done); else engine.Playing = false;
+                            if (done < end) chunk = Math.Min(chunk, end - done); else engine.Playing = false;
                             engine.RenderFloat(buffer, chunk);
                             for (int i = 0; i < chunk * 2; i++) {
                                 // The last 960 frames (20 ms) fade to silence; i / 2 turns
                                 // interleaved samples into frames.
-                                float fade = (float)System.Math.Min(1, (total - done - i / 2) / 960.0);
+                                float fade = (float)Math.Min(1, (total - done - i / 2) / 960.0);
                                 WaveFiles.WriteValue(bw, buffer[i] * fade, 24);
                             }
                             done += chunk;
