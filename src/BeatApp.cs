@@ -36,7 +36,7 @@ namespace VeldeRel {
     /// ReferenceEquals.
     /// </summary>
     readonly Window window; readonly BeatEngine engine; SoundOutput output; Session session=new Session();
-    readonly bool preview; readonly MidiInput midi=new MidiInput();
+    readonly bool rendering; readonly MidiInput midi=new MidiInput();
     readonly StepView[] grids=new StepView[Session.Names.Length];
     readonly Border[] rowBorders=new Border[Session.Names.Length];
     readonly Button[] pads=new Button[Session.Names.Length],mutes=new Button[Session.Names.Length],solos=new Button[Session.Names.Length];
@@ -75,7 +75,7 @@ namespace VeldeRel {
     internal BeatApp(bool render,string storageOverride=null) {
       // The override folder comes from --qa-ui and replaces the LocalApplicationData folder for
       // the last session and the favourites.
-      preview=render;if(storageOverride!=null)dataRoot=Path.GetFullPath(storageOverride);
+      rendering=render;if(storageOverride!=null)dataRoot=Path.GetFullPath(storageOverride);
       using(Stream stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("Window.xaml"))window=(Window)XamlReader.Load(stream);
       Rect area=SystemParameters.WorkArea;
       // Size limits are capped to the screen work area, so the window still fits on small
@@ -84,7 +84,7 @@ namespace VeldeRel {
       window.Width=Math.Min(window.Width,area.Width*.96);window.Height=Math.Min(920,area.Height*.94);
       using(Stream icon=Assembly.GetExecutingAssembly().GetManifestResourceStream("Beat.ico"))
         if(icon!=null)window.Icon=BitmapFrame.Create(icon,BitmapCreateOptions.None,BitmapCacheOption.OnLoad);
-      if(!preview){
+      if(!rendering){
         Directory.CreateDirectory(dataRoot);string last=Path.Combine(dataRoot,"LastSession.beatlab");
         // If the last session cannot be read, the app keeps the fresh Session and starts anyway.
         if(File.Exists(last))try{session=Projects.Load(last);}catch(Exception){Status("Letzte Sitzung konnte nicht geladen werden. Ein neues Projekt ist bereit.");}
@@ -136,17 +136,17 @@ namespace VeldeRel {
       // A press-and-hold preview also ends when the window loses focus, because the mouse release
       // may then never arrive.
       window.PreviewKeyDown+=KeyboardInput;window.Deactivated+=(s,e)=>EndPreview();
-      window.SourceInitialized+=(s,e)=>{int v=1,dark=2;IntPtr p=new WindowInteropHelper(window).Handle;DwmSetWindowAttribute(p,20,ref v,4);DwmSetWindowAttribute(p,33,ref dark,4);};
+      window.SourceInitialized+=(s,e)=>{int dark=1,round=2;IntPtr p=new WindowInteropHelper(window).Handle;DwmSetWindowAttribute(p,20,ref dark,4);DwmSetWindowAttribute(p,33,ref round,4);};
       // closing is set first so pending dispatcher callbacks return early, and generation++ makes
       // queued MIDI callbacks stale. Only then are the audio and MIDI resources disposed.
       window.Closed+=(s,e)=>{closing=true;engine.EndAudition();generation++;timer.Stop();midi.Dispose();if(output!=null)output.Dispose();
         // A failed autosave must not stop shutdown. Its message goes to recovery-error.txt in the
         // data folder.
-        if(!preview){try{Projects.Save(Path.Combine(dataRoot,"LastSession.beatlab"),session);}catch(Exception ex){File.WriteAllText(Path.Combine(dataRoot,"recovery-error.txt"),ex.Message);}}};
+        if(!rendering){try{Projects.Save(Path.Combine(dataRoot,"LastSession.beatlab"),session);}catch(Exception ex){File.WriteAllText(Path.Combine(dataRoot,"recovery-error.txt"),ex.Message);}}};
       // 25 ms gives about 40 animation updates a second.
       timer.Interval=TimeSpan.FromMilliseconds(25);timer.Tick+=(s,e)=>Animate();
       // Render mode never polls MIDI or runs the animation timer.
-      RefreshAll();if(!preview){RefreshMidi(true);timer.Start();}
+      RefreshAll();if(!rendering){RefreshMidi(true);timer.Start();}
     }
 
     void MakeRows() {
@@ -493,7 +493,7 @@ namespace VeldeRel {
     /// <summary>
     /// In render mode every slot shows as empty, whatever is on disk.
     /// </summary>
-    void RefreshFavorites() { for(int i=0;i<5;i++) { bool used=!preview&&File.Exists(Slot(i));favorites[i].Content=(i+1)+" · "+(used?"FAVORIT":"LEER");favorites[i].Background=Paint.Color(System.Windows.Media.Color.FromRgb(used?(byte)45:(byte)35,used?(byte)86:(byte)48,used?(byte)88:(byte)72),1); } }
+    void RefreshFavorites() { for(int i=0;i<5;i++) { bool used=!rendering&&File.Exists(Slot(i));favorites[i].Content=(i+1)+" · "+(used?"FAVORIT":"LEER");favorites[i].Background=Paint.Color(System.Windows.Media.Color.FromRgb(used?(byte)45:(byte)35,used?(byte)86:(byte)48,used?(byte)88:(byte)72),1); } }
     void SaveFavorite(int slot) { try{Projects.Save(Slot(slot),session);RefreshFavorites();Status("Favorit "+(slot+1)+" gespeichert: "+session.Title+" · inklusive Samples und Zuschnitten.");}catch(Exception ex){Status(ex.Message);} }
     void LoadFavorite(int slot) { if(!File.Exists(Slot(slot))){Status("Favorit "+(slot+1)+" ist leer. Umschalt+"+(slot+1)+" speichert den aktuellen Beat.");return;}Load(Slot(slot),false); }
     void Load(string path,bool named) {
@@ -618,7 +618,7 @@ namespace VeldeRel {
 
     internal void Show(){window.Show();}
     /// <summary>
-    /// Renders screenshots off-screen at −20000. Because preview is true, closing the window
+    /// Renders screenshots off-screen at −20000. Because rendering is true, closing the window
     /// afterwards skips the autosave.
     /// </summary>
     internal void Render(string folder) {
