@@ -75,14 +75,14 @@ namespace VeldeRel
         /// </summary>
         private static readonly int FlagsOffset = (int)Marshal.OffsetOf(typeof(Header), "Flags");
         private IntPtr device;
-        private readonly BeatEngine synth;
+        private readonly BeatEngine engine;
         private Thread worker;
         private volatile bool running;
         private bool disposed;
         public string Error;
         public SoundOutput(BeatEngine source)
         {
-            synth = source;
+            engine = source;
         }
         public static List<SoundDevice> Devices()
         {
@@ -151,7 +151,7 @@ namespace VeldeRel
                         // refilled. Freshly prepared headers lack the flag, so all four are queued
                         // on the first pass.
                         if ((flags & 16) != 0) continue;
-                        synth.Render(samples);
+                        engine.Render(samples);
                         Marshal.Copy(samples, 0, buffers[index], samples.Length);
                         Check(waveOutWrite(device, headers[index], HeaderSize));
                     }
