@@ -70,14 +70,14 @@ internal sealed class StepView : FrameworkElement
             bool playing = Engine.Playing && Engine.Tick >= 0 && BeatEngine.PatternIndex(Engine.Tick, Lane.Length, Pages) == i;
             int velocity = exists && Spec is not null ? BeatEngine.StepVelocity(Spec, Index, Page * Lane.Length + column) : 0;
             // A step that is off but still has a velocity from the session gets a gold dot.
-            bool p = exists && !on && velocity > 0;
+            bool generated = exists && !on && velocity > 0;
             var c = Paint.ColorsByLane[Index];
             var r = new Rect(column * cellWidth + 3, 5, Math.Max(5, cellWidth - 6), ActualHeight - 10);
             // An active step's fill follows its velocity: 127 gives 0.23 + 0.42 = 0.65 alpha and
             // 64 gives about 0.44. Inactive beat columns (every fourth) are drawn a little
             // brighter.
             dc.DrawRoundedRectangle(Paint.Color(c, exists ? (on ? 0.23 + Lane.Steps[i] / 127.0 * 0.42 : column % 4 == 0 ? 0.09 : 0.035) : 0.015), new Pen(Paint.Color(c, exists ? (on ? 0.8 : 0.15) : 0.045), 1), r, 7, 7);
-            if (p) dc.DrawEllipse(Brushes.Goldenrod, null, new Point(r.Right - 7, r.Y + 8), 3, 3);
+            if (generated) dc.DrawEllipse(Brushes.Goldenrod, null, new Point(r.Right - 7, r.Y + 8), 3, 3);
             // An active step whose velocity in the session resolves to 0 is shaded dark.
             if (exists && on && velocity == 0 && Spec is not null)
                 dc.DrawRoundedRectangle(Paint.Color(Colors.Black, 0.45), null, r, 7, 7);
