@@ -58,20 +58,20 @@ namespace VeldeRel {
             int total = (int)(dur * 192000.0);
             double[] raw = new double[total];
             // The seed depends only on lane and kit, so a given clip sounds the same on every run.
-            uint seed = (uint)(71039 + lane * 9127 + kit * 35023); double phase = 0, filter = 0, filterB = 0, previous = 0, whole = 0; var rezo = new double[6]; var rate = new[] { 367.0, 513, 719, 1031, 1487, 2111 };
+            uint seed = (uint)(71039 + lane * 9127 + kit * 35023); double phase = 0, filter = 0, filterB = 0, previous = 0, previousOutput = 0; var metalPhases = new double[6]; var rate = new[] { 367.0, 513, 719, 1031, 1487, 2111 };
             for (int i = 0; i < total; i++) {
                 double t = i / 192000.0; seed = seed * 1664525 + 1013904223; double noise = seed / 2147483648.0 - 1, e = 0;
                 if (lane == 0) { double sweep = (kit == 1 ? 55 : kit == 0 ? 48 : 43) + (kit == 1 ? 185 : 140) * Math.Exp(-t * (kit == 1 ? 65 : 45)); phase += sweep / 192000; double decay = Math.Exp(-t / (kit == 1 ? .17 : kit == 0 ? .24 : .29)); filterB += (noise - filterB) * .035; e = Math.Sin(phase * 2 * Math.PI) * decay + (noise - filterB) * Math.Exp(-t * 550) * .17 + Math.Sin(phase * 4 * Math.PI) * Math.Exp(-t * 36) * .10; e = Math.Tanh(e * (kit == 1 ? 1.5 : 1.18)) * .94; }
                 else if (lane == 1) { filterB += (noise - filterB) * .014; double hiss = noise - filterB; filter += (hiss - filter) * .30; double tone1 = (Math.Sin(2 * Math.PI * (182 * t + .65 * (1 - Math.Exp(-t * 70)))) + .42 * Math.Sin(2 * Math.PI * 333 * t)) * Math.Exp(-t * 23); e = tone1 * .53 + filter * Math.Exp(-t / (kit == 1 ? .13 : kit == 0 ? .1 : .075)) * (kit == 1 ? 1.3 : 1.1); e = Math.Tanh(e * 1.22); }
                 else if (lane == 2) { filterB += (noise - filterB) * .055; double hiss = noise - filterB; filter += (hiss - filter) * .2; double burstEnergy = 0; for (int q = 0; q < 4; q++) { double local = t - q * .0105; if (local >= 0) burstEnergy += Math.Exp(-local * (q == 3 ? 17 : 210)) * (q == 3 ? .62 : .52); } e = filter * burstEnergy * 1.65; }
-                else if (lane == 3) { double metal = 0; for (int q = 0; q < 6; q++) { rezo[q] += rate[q] * (kit == 1 ? 1.13 : 1) / 192000; rezo[q] -= Math.Floor(rezo[q]); metal += rezo[q] < .5 ? 1 : -1; } double node = metal * .14 + noise * .46; filterB += (node - filterB) * .12; double hpf = node - filterB; filter += (hpf - filter) * .44; e = filter * Math.Exp(-t / (kit == 1 ? .042 : kit == 0 ? .029 : .022)) * 1.35; }
+                else if (lane == 3) { double metal = 0; for (int q = 0; q < 6; q++) { metalPhases[q] += rate[q] * (kit == 1 ? 1.13 : 1) / 192000; metalPhases[q] -= Math.Floor(metalPhases[q]); metal += metalPhases[q] < .5 ? 1 : -1; } double node = metal * .14 + noise * .46; filterB += (node - filterB) * .12; double hpf = node - filterB; filter += (hpf - filter) * .44; e = filter * Math.Exp(-t / (kit == 1 ? .042 : kit == 0 ? .029 : .022)) * 1.35; }
                 else if (lane == 4) { e = (Math.Sin(2 * Math.PI * 1670 * t) + .5 * Math.Sin(2 * Math.PI * 2831 * t)) * Math.Exp(-t * 110) * .52 + noise * Math.Exp(-t * 420) * .15; }
                 else if (lane == 5) { filterB += (noise - filterB) * .075; double hiss = noise - filterB; filter += (hiss - filter) * .4; double bodyGate = .35 + .65 * Math.Pow(Math.Sin(2 * Math.PI * 87 * t), 2.0), body = filter * bodyGate * (1 - Math.Exp(-t * 360)); e = body * Math.Exp(-t / (kit == 1 ? .092 : kit == 0 ? .075 : .11)) * 2.0; }
                 else if (lane == 6) { double bells = 0; for (int q = 0; q < 6; q++) bells += Math.Sin(2 * Math.PI * (2850 + kit * 170) * Jingles[q] * t) * Math.Exp(-t * (9 + q * 2.2)) * .16; filterB += (noise - filterB) * .12; filter += (noise - filterB - filter) * .38; e = bells * .48 + filter * Math.Exp(-t * 30) * .8; }
-                else { double kick = (Math.Sin(2 * Math.PI * 1320 * t) + .43 * Math.Sin(2 * Math.PI * 2973 * t)) * Math.Exp(-t * 155) * .6, room = 0; for (int q = 0; q < 5; q++) room += Math.Sin(2 * Math.PI * (640 + q * 473.6 + kit * 33) * t + .6 * Math.Sin(2 * Math.PI * 29 * t)) * Math.Exp(-t * (3.8 + q * .7)) * .15; double chop = Math.Pow(.5 + .5 * Math.Sin(2 * Math.PI * (47 * t - 9 * t * t)), 8); filterB += (noise - filterB) * .025; filter += (noise - filterB - filter) * .30; e = kick + (room * .48 + filter * .7) * chop * Math.Exp(-t * 4.4) * (1 - Math.Exp(-t * 240)); }
+                else { double strike = (Math.Sin(2 * Math.PI * 1320 * t) + .43 * Math.Sin(2 * Math.PI * 2973 * t)) * Math.Exp(-t * 155) * .6, room = 0; for (int q = 0; q < 5; q++) room += Math.Sin(2 * Math.PI * (640 + q * 473.6 + kit * 33) * t + .6 * Math.Sin(2 * Math.PI * 29 * t)) * Math.Exp(-t * (3.8 + q * .7)) * .15; double chop = Math.Pow(.5 + .5 * Math.Sin(2 * Math.PI * (47 * t - 9 * t * t)), 8); filterB += (noise - filterB) * .025; filter += (noise - filterB - filter) * .30; e = strike + (room * .48 + filter * .7) * chop * Math.Exp(-t * 4.4) * (1 - Math.Exp(-t * 240)); }
                 // A DC blocker with pole .9998, then a linear fade-in over 0.35 ms and fade-out
                 // over the last 12 ms, so the clip starts and ends at zero.
-                double dc = e - previous + .9998 * whole; previous = e; whole = dc; double env = Math.Min(1, t / .00035) * Math.Min(1, (dur - t) / .012); raw[i] = dc * env;
+                double dc = e - previous + .9998 * previousOutput; previous = e; previousOutput = dc; double env = Math.Min(1, t / .00035) * Math.Min(1, (dur - t) / .012); raw[i] = dc * env;
             }
             // A 97-tap Blackman-windowed sinc. The cutoff of .1125 × 192 kHz = 21.6 kHz sits below
             // the 24 kHz Nyquist of the output.
@@ -164,10 +164,10 @@ namespace VeldeRel {
             double drive = values[1];
             // Dividing by tanh(drive) maps full-scale input 1 to 1. Drive must not be 0, since
             // that would make this 0/0.
-            double ad1L = (Math.Tanh((previousL + sourceL) * .5 * drive) + Math.Tanh(sourceL * drive)) * .5 / Math.Tanh(drive);
-            double ad1R = (Math.Tanh((previousR + sourceR) * .5 * drive) + Math.Tanh(sourceR * drive)) * .5 / Math.Tanh(drive);
+            double shapedL = (Math.Tanh((previousL + sourceL) * .5 * drive) + Math.Tanh(sourceL * drive)) * .5 / Math.Tanh(drive);
+            double shapedR = (Math.Tanh((previousR + sourceR) * .5 * drive) + Math.Tanh(sourceR * drive)) * .5 / Math.Tanh(drive);
             previousL = sourceL; previousR = sourceR;
-            double saturatedL = ad1L * transient, saturatedR = ad1R * transient;
+            double saturatedL = shapedL * transient, saturatedR = shapedR * transient;
             // One-pole high-cut; no FIR, so no added latency.
             double alpha = 1 - Math.Exp(-2 * Math.PI * values[0] / BeatEngine.SampleRate);
             lowL += alpha * (saturatedL - lowL); lowR += alpha * (saturatedR - lowR);
