@@ -1,15 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
-using System.IO.Ports;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
 
 namespace VeldeRel
 {

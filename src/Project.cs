@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
 
 namespace VeldeRel {
     internal sealed class Clip {
